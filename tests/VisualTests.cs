@@ -1,0 +1,182 @@
+using System.Linq;
+using SideLoader;
+using UnityEngine;
+using Xunit;
+using static CustomEffects.Tests.World;
+using Host = Example.Host;
+
+namespace CustomEffects.Tests
+{
+    /// <summary>SL_PlayVFXOnChar, SL_PlayVFXOnWeapon, SL_PlayVFXPulsed, SL_PlayTimedSound, SL_ReliableVisuals.</summary>
+    public class VisualTests
+    {
+        private static StatusEffect Template(string id, params SL_Effect[] effects) => new SL_StatusEffect
+        {
+            NewStatusID = id,
+            Effects = { new SL_EffectTransform { TransformName = "Effects", Effects = effects.ToList() } },
+        }.Apply();
+
+        private static GameObject NewRoot(System.Action action)
+        {
+            var before = Engine.Roots.ToList();
+            Capture(action);
+            return Engine.Roots.Single(r => !before.Contains(r));
+        }
+
+        [Fact]
+        public void PlayVFXOnChar_PlacedWithOffsetLeftInTheWorldThenDestroyed()
+        {
+            New();
+            var vfx = NewRoot(() => Add(Host.Player, "Aura"));
+
+            Assert.Equal(new Vector3(0f, 2f, 0f), vfx.transform.position);
+            Assert.True(vfx.GetComponentInChildren<ParticleSystem>().isPlaying);
+            Capture(() => Run(1.9f));
+            Assert.True(vfx);
+            Capture(() => Run(0.2f));
+            Assert.False(vfx);
+        }
+
+        [Fact]
+        public void PlayVFXOnChar_DetachModes()
+        {
+            Capture(() =>
+            {
+                Template("TestOnCharacter", new SL_PlayVFXOnChar { VFXPrefab = SL_PlayVFX.VFXPrefabs.VFX_Sparks, Detach = PlayVFXOnChar.e_DetachMode.Character, DetachLifetime = 1f });
+                Template("TestNoDetach", new SL_PlayVFXOnChar { VFXPrefab = SL_PlayVFX.VFXPrefabs.VFX_Sparks, Offset = new Vector3(1f, 0f, 0f) });
+            });
+            New();
+            Capture(() =>
+            {
+                var onCharacter = Add(Host.Ally, "TestOnCharacter");
+                var kept = Add(Host.Bandit, "TestNoDetach");
+                Run(0.1f);
+                var vfx = Host.Ally.GetComponentsInChildren<VFXSystem>().Single();
+                Assert.Equal(Host.Ally.transform, vfx.transform.parent);
+                var keptVfx = kept.GetComponentInChildren<VFXSystem>();
+                Assert.Equal(new Vector3(1f, 0f, 4f), keptVfx.transform.position);
+                Run(1f);
+                Assert.False(vfx);
+                Assert.True(keptVfx);
+            });
+        }
+
+        [Fact]
+        public void PlayVFXOnWeapon_EmittersSetToTheOffHandFollowTheShield()
+        {
+            New();
+            Capture(() =>
+            {
+                Host.Player.Equip((Weapon)Host.Player.GiveItem(GameContent.ShieldID));
+                Add(Host.Player, "ShieldGlow");
+                Run(0.1f);
+            });
+
+            var emitter = Host.Player.GetComponentInChildren<VFXParticlesOnWeapon>();
+            Assert.Equal(Weapon.WeaponSlot.OffHand, emitter.Slot);
+            Assert.True(emitter.CheckSkinnedMeshRenderer);
+            Assert.Equal(Host.Player.LeftHandWeapon.CurrentVisual.transform.position, emitter.transform.position);
+        }
+
+        [Fact]
+        public void PlayVFXPulsed_StopsAtSortedPulsesSkipsOneInsideTheLastAndStopsForGood()
+        {
+            New();
+            ParticleSystem particles = null;
+            var playing = new System.Collections.Generic.List<bool>();
+            Capture(() =>
+            {
+                particles = Add(Host.Player, "Pulse").GetComponentInChildren<ParticleSystem>();
+                // Pulses at 0.5 and 1.5 for 0.3 s (0.6 falls inside the first), stop for good at 2.5.
+                foreach (var t in new[] { 0.4f, 0.25f, 0.55f, 0.5f, 0.5f, 0.7f })
+                {
+                    Run(t);
+                    playing.Add(particles.isPlaying);
+                }
+            });
+
+            Assert.Equal(new[] { true, false, true, false, true, false }, playing);
+        }
+
+        [Fact]
+        public void PlayTimedSound_FollowsAndIsCutAfterStopAfter()
+        {
+            New();
+            var start = Capture(() => Add(Host.Player, "Hum"));
+            var before = Capture(() => Run(1.4f));
+            var after = Capture(() => Run(0.2f));
+
+            Assert.Contains("sound SFX_Hum plays following Player/Hum/Effects", start);
+            Assert.DoesNotContain("stops", before);
+            Assert.Contains("sound SFX_Hum stops (fade 0.15s)", after);
+        }
+
+        [Fact]
+        public void PlayTimedSound_AStopAfterOfZeroNeverCuts()
+        {
+            var warning = Capture(() => Template("TestEndless", new SL_PlayTimedSound { Sounds = new[] { GlobalAudioManager.Sounds.SFX_Hum }, StopAfter = 0f }));
+            New();
+            var output = Capture(() =>
+            {
+                Add(Host.Player, "TestEndless");
+                Run(6f);
+            });
+
+            Assert.Contains("StopAfter is zero", warning);
+            Assert.Contains("sound SFX_Hum plays", output);
+            Assert.DoesNotContain("stops", output);
+        }
+
+        [Fact]
+        public void ReliableVisuals_PlayOnArrivalForAnotherClientsCharacterAndDropTheActivationOnce()
+        {
+            New();
+            StatusEffect omen = null;
+            var output = Capture(() =>
+            {
+                omen = Add(Host.Ally, "Omen");
+                Run(0.5f);
+            });
+
+            Assert.Contains("SL_ReliableVisuals: played 2 visual effects for Ally", output);
+            Assert.Equal(1, Count(output, "SL_ReliableVisuals: suppressed a duplicate activation message for " + omen.UID));
+            Assert.Equal(1, Count(output, "VFX VFX_Sparks"));
+            Assert.Equal(1, Count(output, "sound SFX_Chime plays"));
+
+            var again = Capture(() => Host.Ally.StatusEffectMngr.OnReceiveActivatedStatusEffects(omen.UID));
+            Assert.DoesNotContain("suppressed", again);
+            Assert.Contains("sound SFX_Chime plays", again);
+        }
+
+        [Fact]
+        public void ReliableVisuals_NothingReplayedWhereTheCharacterIsControlled()
+        {
+            New();
+            var output = Capture(() =>
+            {
+                Add(Host.Player, "Omen");
+                Add(Host.Bandit, "Omen");
+                Run(0.5f);
+            });
+
+            Assert.DoesNotContain("SL_ReliableVisuals: played", output);
+            Assert.Equal(2, Count(output, "sound SFX_Chime plays"));
+        }
+
+        [Fact]
+        public void ReliableVisuals_BlastsOnlyWhenIncluded()
+        {
+            Capture(() =>
+            {
+                Template("TestBlastsIn", new SL_ReliableVisuals { IncludeBlasts = true }).GetComponentInChildren<ReliableVisuals>(true).gameObject.AddComponent<ShootBlast>();
+                Template("TestBlastsOut", new SL_ReliableVisuals()).GetComponentInChildren<ReliableVisuals>(true).gameObject.AddComponent<ShootBlast>();
+            });
+            New();
+            var included = Capture(() => { Add(Host.Ally, "TestBlastsIn"); Run(0.1f); });
+            var left = Capture(() => { Add(Host.Ally, "TestBlastsOut"); Run(0.1f); });
+
+            Assert.Contains("blast shot from Ally", included);
+            Assert.DoesNotContain("blast shot", left);
+        }
+    }
+}
