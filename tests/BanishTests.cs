@@ -9,6 +9,8 @@ namespace CustomEffects.Tests
     /// <summary>SL_Banish: the character vanishes, goes silent and comes back.</summary>
     public class BanishTests
     {
+        public BanishTests() => World.New();
+
         private static bool Hidden(Character c) =>
             c.VisualHolderTrans.GetComponentsInChildren<Renderer>(true).All(r => !r.enabled) && !c.Hitboxes[0].enabled
             && !c.Hitboxes[0].GetComponent<Collider>().enabled && !c.GetComponentInChildren<SoundPlayer>().enabled;
@@ -20,7 +22,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void BanishedBanditVanishesFrozenWithItsAIOffAndComesBackAfterDuration()
         {
-            New();
             var bandit = Host.Bandit;
             var ai = bandit.GetComponent<CharacterAI>();
             var output = Capture(() =>
@@ -53,7 +54,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void ASecondBanishWhileOneRunsIsIgnored()
         {
-            New();
             var output = Capture(() =>
             {
                 Add(Host.Bandit, "Banished");
@@ -70,7 +70,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void ACharacterThatDiesWhileBanishedIsRestoredAsABody()
         {
-            New();
             var bandit = Host.Bandit;
             var output = Capture(() =>
             {
@@ -91,7 +90,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void OnAClientThatDoesNotControlTheCharacterOnlyHidingAppliesAndItEndsWithItsStatus()
         {
-            New();
             var ally = Host.Ally;
             var output = Capture(() =>
             {
@@ -111,7 +109,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void AnimationSoundsAreMutedOnlyWhileBanished()
         {
-            New();
             var during = Capture(() =>
             {
                 Add(Host.Bandit, "Banished");

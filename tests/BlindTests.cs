@@ -10,6 +10,8 @@ namespace CustomEffects.Tests
     /// <summary>SL_Blind: a blind character's blows miss.</summary>
     public class BlindTests
     {
+        public BlindTests() => World.New();
+
         private static StatusEffect Bleeding => ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Bleeding");
 
         private static void Template(string id, SL_Blind blind) => Capture(() => new SL_StatusEffect
@@ -21,7 +23,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void ABlindBanditsHitDealsNothingAndCostsNoDurabilityUntilTheBlindnessIsSpent()
         {
-            New();
             var sword = Host.Bandit.CurrentWeapon;
             var output = Capture(() =>
             {
@@ -44,7 +45,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void BlocksPlainHitsStatusesAndBuildUpFromABlindDealerAreDropped()
         {
-            New();
             var output = Capture(() =>
             {
                 Add(Host.Bandit, "Blinded");
@@ -63,7 +63,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void StatusDamageLoadsFromASaveAndUntargetableVictimsAreNeverMissed()
         {
-            New();
             Capture(() => Add(Host.Bandit, "Blinded"));
             var fromStatus = Host.Player.ReceiveHit(Host.Bandit.StatusEffectMngr.GetStatusEffectOfName("Blinded"), new DamageList(15f),
                 Vector3.zero, Vector3.zero, 0f, 0f, Host.Bandit, 0f, false);
@@ -82,7 +81,6 @@ namespace CustomEffects.Tests
         public void ConsumeFalseKeepsTheStatus()
         {
             Template("TestLastingBlind", new SL_Blind { Consume = false, PlayCue = BlindCue.None });
-            New();
             Capture(() =>
             {
                 Add(Host.Bandit, "TestLastingBlind");
@@ -136,7 +134,6 @@ namespace CustomEffects.Tests
         public void AFaultInACheckLetsTheOriginalRun()
         {
             Template("TestFaultyCue", new SL_Blind { Consume = false, PlayCue = BlindCue.Sound, CueSounds = new List<GlobalAudioManager.Sounds> { GlobalAudioManager.Sounds.SFX_Miss } });
-            New();
             var audio = Global.AudioManager;
             string output;
             try

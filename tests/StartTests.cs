@@ -6,10 +6,11 @@ namespace CustomEffects.Tests
 {
     public class StartTests
     {
+        public StartTests() => World.New();
+
         [Fact]
         public void EachPatchClassIsAppliedByThePluginAndTheLoadedLineIsLogged()
         {
-            World.New();
             Assert.Contains("[Message:Custom Effects] Custom Effects 1.4.0 loaded. Effects: SL_UseSkill,", World.StartOutput);
 
             var patchClasses = typeof(CustomEffectsPlugin).Assembly.GetTypes()

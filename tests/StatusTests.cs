@@ -10,10 +10,11 @@ namespace CustomEffects.Tests
     /// <summary>SL_UseSkill, SL_RemoveStatusParentOwner, SL_LearnSkillHidden and templates read back.</summary>
     public class StatusTests
     {
+        public StatusTests() => World.New();
+
         [Fact]
         public void UseSkill_OwnerCastsOnceFree()
         {
-            New();
             Host.Bandit.IsCasting = true;
             var busy = Capture(() =>
             {
@@ -30,7 +31,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void UseSkill_GivesUpAfterMaxWait()
         {
-            New();
             Host.Bandit.IsHandlingWeapon = true;
             var output = Capture(() =>
             {
@@ -47,7 +47,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void UseSkill_OnlyKnownSkillsAndOnlyWhereTheCasterIsControlled()
         {
-            New();
             var output = Capture(() =>
             {
                 Add(Host.Bandit, "Willpower");
@@ -62,7 +61,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void RemoveStatusParentOwner_OwnerLosesTheStatusAndTheAffectedKeepsItsOwn()
         {
-            New();
             Capture(() =>
             {
                 Add(Host.Bandit, "Marked");
@@ -78,7 +76,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void RemoveStatusParentOwner_WithNoAffectedCharacterActsOnlyWhenNotRequired()
         {
-            New();
             Capture(() => Add(Host.Bandit, "Marked"));
             var cleanse = Capture(() => Add(Host.Player, "Cleanse", Host.Bandit));
             var effect = Host.Player.StatusEffectMngr.GetStatusEffectOfName("Cleanse").GetComponentInChildren<RemoveStatusParentOwner>();
@@ -103,7 +100,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void LearnSkillHidden_LearnedButInNoListAndWithNoNotification()
         {
-            New();
             var knowledge = Host.Player.Inventory.SkillKnowledge;
             var output = Capture(() => Add(Host.Player, "Insight"));
 
@@ -117,7 +113,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void LearnSkillHidden_OtherSkillsStayListedAndOtherClientsLearnNothing()
         {
-            New();
             var output = Capture(() =>
             {
                 Host.Player.Inventory.TryUnlockSkill((Skill)ResourcesPrefabManager.Instance.GetItemPrefab(GameContent.ActiveSkillID));

@@ -10,6 +10,8 @@ namespace CustomEffects.Tests
     /// <summary>SL_PlayVFXOnChar, SL_PlayVFXOnWeapon, SL_PlayVFXPulsed, SL_PlayTimedSound, SL_ReliableVisuals.</summary>
     public class VisualTests
     {
+        public VisualTests() => World.New();
+
         private static StatusEffect Template(string id, params SL_Effect[] effects) => new SL_StatusEffect
         {
             NewStatusID = id,
@@ -26,7 +28,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void PlayVFXOnChar_PlacedWithOffsetLeftInTheWorldThenDestroyed()
         {
-            New();
             var vfx = NewRoot(() => Add(Host.Player, "Aura"));
 
             Assert.Equal(new Vector3(0f, 2f, 0f), vfx.transform.position);
@@ -45,7 +46,6 @@ namespace CustomEffects.Tests
                 Template("TestOnCharacter", new SL_PlayVFXOnChar { VFXPrefab = SL_PlayVFX.VFXPrefabs.VFX_Sparks, Detach = PlayVFXOnChar.e_DetachMode.Character, DetachLifetime = 1f });
                 Template("TestNoDetach", new SL_PlayVFXOnChar { VFXPrefab = SL_PlayVFX.VFXPrefabs.VFX_Sparks, Offset = new Vector3(1f, 0f, 0f) });
             });
-            New();
             Capture(() =>
             {
                 var onCharacter = Add(Host.Ally, "TestOnCharacter");
@@ -64,7 +64,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void PlayVFXOnWeapon_EmittersSetToTheOffHandFollowTheShield()
         {
-            New();
             Capture(() =>
             {
                 Host.Player.Equip((Weapon)Host.Player.GiveItem(GameContent.ShieldID));
@@ -81,7 +80,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void PlayVFXPulsed_StopsAtSortedPulsesSkipsOneInsideTheLastAndStopsForGood()
         {
-            New();
             ParticleSystem particles = null;
             var playing = new System.Collections.Generic.List<bool>();
             Capture(() =>
@@ -101,7 +99,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void PlayTimedSound_FollowsAndIsCutAfterStopAfter()
         {
-            New();
             var start = Capture(() => Add(Host.Player, "Hum"));
             var before = Capture(() => Run(1.4f));
             var after = Capture(() => Run(0.2f));
@@ -115,7 +112,6 @@ namespace CustomEffects.Tests
         public void PlayTimedSound_AStopAfterOfZeroNeverCuts()
         {
             var warning = Capture(() => Template("TestEndless", new SL_PlayTimedSound { Sounds = new[] { GlobalAudioManager.Sounds.SFX_Hum }, StopAfter = 0f }));
-            New();
             var output = Capture(() =>
             {
                 Add(Host.Player, "TestEndless");
@@ -130,7 +126,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void ReliableVisuals_PlayOnArrivalForAnotherClientsCharacterAndDropTheActivationOnce()
         {
-            New();
             StatusEffect omen = null;
             var output = Capture(() =>
             {
@@ -151,7 +146,6 @@ namespace CustomEffects.Tests
         [Fact]
         public void ReliableVisuals_NothingReplayedWhereTheCharacterIsControlled()
         {
-            New();
             var output = Capture(() =>
             {
                 Add(Host.Player, "Omen");
@@ -171,7 +165,6 @@ namespace CustomEffects.Tests
                 Template("TestBlastsIn", new SL_ReliableVisuals { IncludeBlasts = true }).GetComponentInChildren<ReliableVisuals>(true).gameObject.AddComponent<ShootBlast>();
                 Template("TestBlastsOut", new SL_ReliableVisuals()).GetComponentInChildren<ReliableVisuals>(true).gameObject.AddComponent<ShootBlast>();
             });
-            New();
             var included = Capture(() => { Add(Host.Ally, "TestBlastsIn"); Run(0.1f); });
             var left = Capture(() => { Add(Host.Ally, "TestBlastsOut"); Run(0.1f); });
 

@@ -176,12 +176,15 @@ public partial class Character
     {
         var offHand = weapon.Type == Weapon.WeaponType.Shield;
         var old = offHand ? LeftHandWeapon : CurrentWeapon;
-        if (old && old != weapon) Store(old);
-        Store(weapon);
-        if (offHand) LeftHandWeapon = weapon;
-        else CurrentWeapon = weapon;
-        weapon.IsEquipped = true;
-        weapon.EquippedVisuals = ShowVisual(weapon, VisualHolderTrans.Find(offHand ? "Hand_L" : "Hand_R"));
+        if (old != weapon)
+        {
+            if (old) Store(old);
+            Store(weapon);
+            if (offHand) LeftHandWeapon = weapon;
+            else CurrentWeapon = weapon;
+            weapon.IsEquipped = true;
+            weapon.EquippedVisuals = ShowVisual(weapon, VisualHolderTrans.Find(offHand ? "Hand_L" : "Hand_R"));
+        }
         Sheathed = false;
         if (CurrentWeapon && CurrentWeapon.CurrentVisual) CurrentWeapon.CurrentVisual.transform.SetParent(VisualHolderTrans.Find("Hand_R"), false);
         Console.WriteLine(Effect.Now + " " + Name + " equips " + weapon.Name);
