@@ -14,11 +14,7 @@ namespace CustomEffects.Tests
 
         private static StatusEffect Bleeding => ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Bleeding");
 
-        private static void Template(string id, SL_Blind blind) => Capture(() => new SL_StatusEffect
-        {
-            NewStatusID = id,
-            Effects = { new SL_EffectTransform { TransformName = "Effects", Effects = { blind } } },
-        }.Apply());
+        private static void Template(string id, SL_Blind blind) => Capture(() => World.Template(id, blind));
 
         [Fact]
         public void ABlindBanditsHitDealsNothingAndCostsNoDurabilityUntilTheBlindnessIsSpent()

@@ -128,11 +128,7 @@ namespace CustomEffects.Tests
         [Fact]
         public void LearnSkillHidden_AnUnknownSkillIsNeitherTaughtNorHidden()
         {
-            var output = Capture(() => new SL_StatusEffect
-            {
-                NewStatusID = "TestUnknownLesson",
-                Effects = { new SL_EffectTransform { TransformName = "Effects", Effects = { new SL_LearnSkillHidden { SkillID = 999 } } } },
-            }.Apply());
+            var output = Capture(() => Template("TestUnknownLesson", new SL_LearnSkillHidden { SkillID = 999 }));
 
             Assert.Contains("SL_LearnSkillHidden: no skill found with ID 999 - nothing will be taught.", output);
             Assert.False(HiddenSkills.IsHidden(999));

@@ -12,12 +12,6 @@ namespace CustomEffects.Tests
     {
         public VisualTests() => World.New();
 
-        private static StatusEffect Template(string id, params SL_Effect[] effects) => new SL_StatusEffect
-        {
-            NewStatusID = id,
-            Effects = { new SL_EffectTransform { TransformName = "Effects", Effects = effects.ToList() } },
-        }.Apply();
-
         private static GameObject NewRoot(System.Action action)
         {
             var before = Engine.Roots.ToList();

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Example;
+using SideLoader;
 using UnityEngine;
 using Xunit;
 
@@ -31,6 +33,13 @@ namespace CustomEffects.Tests
         }
 
         internal static void Run(float seconds) => Engine.Run(seconds, Host.FrameTime);
+
+        /// <summary>A status prefab made from a template with one effect transform, as SideLoader makes it.</summary>
+        internal static StatusEffect Template(string id, params SL_Effect[] effects) => new SL_StatusEffect
+        {
+            NewStatusID = id,
+            Effects = { new SL_EffectTransform { TransformName = "Effects", Effects = effects.ToList() } },
+        }.Apply();
 
         internal static StatusEffect Add(Character c, string status, Character dealer = null) =>
             c.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab(status), dealer, null);

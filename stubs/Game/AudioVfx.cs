@@ -25,7 +25,6 @@ public class GlobalAudioManager
         SFX_Miss,
         SFX_Chime,
         SFX_Hum,
-        SFX_Thunder,
     }
 
     /// <summary>Fixed seed, so a run picks the same pitches every time.</summary>

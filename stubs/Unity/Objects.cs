@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         None = 0,
         HideInHierarchy = 1,
-        DontSave = 4,
         DontUnloadUnusedAsset = 32,
     }
 
@@ -90,7 +89,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_activeSelf;
 
@@ -230,8 +228,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);

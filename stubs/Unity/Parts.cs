@@ -222,7 +222,6 @@ namespace UnityEngine
 
             public float duration { get => m_system.m_duration; set => m_system.m_duration = value; }
             public MinMaxCurve startSize { get => m_system.m_startSize; set => m_system.m_startSize = value; }
-            public bool playOnAwake { get => m_system.m_playOnAwake; set => m_system.m_playOnAwake = value; }
         }
 
         public struct EmissionModule
