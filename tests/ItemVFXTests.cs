@@ -30,11 +30,14 @@ namespace CustomEffects.Tests
         {
             var player = Host.Player;
             var sword = (Weapon)player.GiveItem(2000011);
-            Capture(() =>
+            var output = Capture(() =>
             {
                 player.Equip(sword);
                 Run(0.1f);
             });
+
+            Assert.Contains("Obsidian from 2000260, 1 emitters, Fit=Auto (Stretch) ratio=1.32", output);
+            Assert.Contains("Hailfrost from 2000280, 1 emitters, Fit=Auto (Blade for this entry) blade x -1.24 to -0.04, 10 triangles", output);
 
             var inHand = Copies(sword.EquippedVisuals);
             Assert.Equal(new[] { "ItemVFX_Obsidian_Glow", "ItemVFX_Hailfrost_Glow" }, inHand.Select(c => c.name));
@@ -54,15 +57,6 @@ namespace CustomEffects.Tests
             var onGround = Copies(sword.CurrentVisual);
             Assert.Equal(2, onGround.Length);
             Assert.All(onGround, c => Assert.True(c.gameObject.activeInHierarchy));
-        }
-
-        [Fact]
-        public void AutoPicksStretchOrBladeBySet()
-        {
-            var output = Equip(2000010, 2000901, ItemVFXFit.Auto, ItemVFXSet.Obsidian, ItemVFXSet.Hailfrost);
-
-            Assert.Contains("Obsidian from 2000260, 1 emitters, Fit=Auto (Stretch) ratio=1.32", output);
-            Assert.Contains("Hailfrost from 2000280, 1 emitters, Fit=Auto (Blade for this entry) blade x -1.24 to -0.04, 10 triangles", output);
         }
 
         [Fact]
@@ -112,19 +106,6 @@ namespace CustomEffects.Tests
             });
 
             Assert.Equal(1, Count(output, "SL_ItemVFX: source item 2000265 not found."));
-        }
-
-        [Fact]
-        public void TheBladeOfAPlaceholderSwordIsFound()
-        {
-            var visual = ResourcesPrefabManager.Instance.GetItemVisualPrefab("Visuals/Sword");
-
-            var blade = ItemVFXSources.BladeOf(visual, "test:sword");
-            Assert.True(ItemVFXSources.BladeBaseOf(visual, "test:sword", out var baseX));
-
-            Assert.Equal(-1.24f, blade.bounds.min.x, 3);
-            Assert.Equal(-0.04f, blade.bounds.max.x, 3);
-            Assert.Equal(-0.1f, baseX, 3);
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace CustomEffects.Tests
         {
             var output = Capture(() =>
             {
+                Host.Ally.Inventory.TryUnlockSkill((Skill)ResourcesPrefabManager.Instance.GetItemPrefab(GameContent.ActiveSkillID));
                 Add(Host.Bandit, "Willpower");
                 Add(Host.Player, "Command", Host.Ally);
                 Run(0.5f);

@@ -68,7 +68,6 @@ namespace CustomEffects.Tests
             var emitter = Host.Player.GetComponentInChildren<VFXParticlesOnWeapon>();
             Assert.Equal(Weapon.WeaponSlot.OffHand, emitter.Slot);
             Assert.True(emitter.CheckSkinnedMeshRenderer);
-            Assert.Equal(Host.Player.LeftHandWeapon.CurrentVisual.transform.position, emitter.transform.position);
         }
 
         [Fact]

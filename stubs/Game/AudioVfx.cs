@@ -12,8 +12,6 @@ public static class Global
 
 public class SplitableSoundSource
 {
-    public GlobalAudioManager.Sounds Sound;
-    public bool IsPlaying;
 }
 
 public class GlobalAudioManager
@@ -40,7 +38,6 @@ public class GlobalAudioManager
 
     public void StopSound(Sounds _sound, SplitableSoundSource _source, float _fadeOutTime = 0f, bool _instant = false)
     {
-        _source.IsPlaying = false;
         Console.WriteLine(Effect.Now + " sound " + _sound + " stops (fade " + _fadeOutTime.ToString(CultureInfo.InvariantCulture) + "s)");
     }
 
@@ -49,7 +46,7 @@ public class GlobalAudioManager
         var pitch = minPitch + (float)Random.NextDouble() * (maxPitch - minPitch);
         Console.WriteLine(Effect.Now + " sound " + sound + " plays " + where + ", pitch " + pitch.ToString("F2", CultureInfo.InvariantCulture)
             + (fadeIn > 0f ? ", fade in " + fadeIn.ToString(CultureInfo.InvariantCulture) + "s" : ""));
-        return new SplitableSoundSource { Sound = sound, IsPlaying = true };
+        return new SplitableSoundSource();
     }
 }
 

@@ -88,11 +88,8 @@ public class RemoveStatusEffect : Effect
 
 public class PlaySoundEffect : Effect
 {
-    public GlobalAudioManager.Sounds[] Sounds = new GlobalAudioManager.Sounds[0];
-
     protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
     {
-        if (Sounds.Length > 0) Global.AudioManager.PlaySoundAtPosition(CharacterSoundManager.FindSound(Sounds), transform);
     }
 }
 

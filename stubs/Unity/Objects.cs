@@ -75,10 +75,6 @@ namespace UnityEngine
         private bool m_activeSelf = true;
         internal bool m_building;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -222,15 +218,9 @@ namespace UnityEngine
         {
         }
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -36,11 +36,7 @@ namespace UnityEngine
             }
         }
 
-        public int[] triangles
-        {
-            get => (int[])m_triangles.Clone();
-            set => m_triangles = (int[])value.Clone();
-        }
+        public int[] triangles => (int[])m_triangles.Clone();
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> inTriangles, int submesh) => m_triangles = inTriangles.ToArray();
