@@ -112,6 +112,7 @@ namespace CustomEffects
                 var controllerDisabled = false;
                 var frozenPosition = character.transform.position;
                 var wasQuestNonTargetable = character.QuestNonTargetable;
+                var animatorSpeed = character.Animator ? character.Animator.speed : 1f;
 
                 CharacterAI ai = character.GetComponent<CharacterAI>();
                 var aiWasEnabled = ai && ai.enabled;
@@ -257,6 +258,7 @@ namespace CustomEffects
                 if (controls)
                 {
                     character.StopStun();
+                    if (character.Animator) character.Animator.speed = animatorSpeed;
                     if (ai)
                     {
                         if (aiWasEnabled) ai.enabled = true;

@@ -47,6 +47,7 @@ namespace CustomEffects.Tests
             Assert.True(Shown(bandit));
             Assert.True(Host.Player.TargetingSystem.IsTargetable(bandit));
             Assert.False(bandit.IsStunned);
+            Assert.Equal(1f, bandit.Animator.speed);
             Assert.True(ai.enabled && ai.AIStatesRoot.gameObject.activeSelf);
             Assert.True(bandit.CharacterController.enabled && bandit.CharMoveBlockCollider.enabled);
         }
