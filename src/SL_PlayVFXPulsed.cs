@@ -114,6 +114,8 @@ namespace CustomEffects
         private static readonly AccessTools.FieldRef<PlayVFX, VFXSystem> StartVFXRef =
             AccessTools.FieldRefAccess<PlayVFX, VFXSystem>("m_startVFX");
 
+        private Coroutine m_pulseCoroutine;
+
         protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
         {
             base.ActivateLocally(_affectedCharacter, _infos);
@@ -122,7 +124,9 @@ namespace CustomEffects
             // with a PulseLength of zero or less need a StopAt to start it.
             if (PulseAt != null && PulseAt.Count > 0 && PulseLength > 0f || StopAt > 0f)
             {
-                StartCoroutine(PulseCoroutine());
+                // A reactivation reuses the instance, so the earlier schedule is stopped first.
+                if (m_pulseCoroutine != null) StopCoroutine(m_pulseCoroutine);
+                m_pulseCoroutine = StartCoroutine(PulseCoroutine());
             }
         }
 

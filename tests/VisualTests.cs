@@ -90,6 +90,23 @@ namespace CustomEffects.Tests
         }
 
         [Fact]
+        public void PlayVFXPulsed_AReactivationReplacesTheEarlierSchedule()
+        {
+            Capture(() =>
+            {
+                var status = Add(Host.Player, "Pulse");
+                var particles = status.GetComponentInChildren<ParticleSystem>();
+                Run(1.2f);
+                status.GetComponentInChildren<PlayVFXPulsed>().Affect(Host.Player);
+                // The earlier schedule would stop the particles at 1.5, before the new pulse at 1.7.
+                Run(0.45f);
+                Assert.True(particles.isPlaying);
+                Run(0.2f);
+                Assert.False(particles.isPlaying);
+            });
+        }
+
+        [Fact]
         public void PlayTimedSound_FollowsAndIsCutAfterStopAfter()
         {
             var start = Capture(() => Add(Host.Player, "Hum"));

@@ -87,6 +87,8 @@ namespace UnityEngine
             return c;
         }
 
+        internal static void StopCoroutine(Coroutine c) => s_coroutines.Remove(c);
+
         private static void Advance(Coroutine c)
         {
             s_coroutines.Remove(c);

@@ -183,6 +183,8 @@ namespace UnityEngine
         internal bool m_awoken;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+
+        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
     }
 
     public sealed class Coroutine
