@@ -91,7 +91,7 @@ namespace CustomEffects
 
         public enum e_DetachMode
         {
-            /// <summary>Left as the base effect placed it.</summary>
+            /// <summary>Placed at the character, parented as the base effect left it.</summary>
             None,
 
             /// <summary>Placed at the character, then parented to them.</summary>
