@@ -293,11 +293,10 @@ namespace CustomEffects
 
                 float itemBase = 0f;
                 float sourceBase = 0f;
-                Weapon hostWeapon = m_item as Weapon;
                 // Blade base anchoring needs a Stretch fit and both bases measured; the
                 // short-circuit skips the base lookups otherwise.
-                bool fromBase = fit == ItemVFXFit.Stretch && hostWeapon &&
-                    ItemVFXSources.AnchorsAtBladeBase(hostWeapon.Type) && source.AnchorsAtBladeBase &&
+                bool fromBase = fit == ItemVFXFit.Stretch && weapon &&
+                    ItemVFXSources.AnchorsAtBladeBase(weapon.Type) && source.AnchorsAtBladeBase &&
                     ItemVFXSources.BladeBaseOf(host.transform, "item:" + m_item.ItemID +
                         (special ? "|special" : "|regular"), out itemBase) &&
                     ItemVFXSources.BladeBaseOf(source.Prefab, "source:" + source.Key, out sourceBase);
@@ -363,36 +362,36 @@ namespace CustomEffects
                 }
             }
 
-            Renderer leftHand_model = ItemVFXSources.ModelRenderer(leftHand, true);
-            Bounds leftHand_box;
-            bool hasBounds = ItemVFXSources.ModelBounds(leftHand, out leftHand_box, true);
+            Renderer leftModel = ItemVFXSources.ModelRenderer(leftHand, true);
+            Bounds leftBox;
+            bool hasBounds = ItemVFXSources.ModelBounds(leftHand, out leftBox, true);
 
-            ItemVFXFit fit_ = fit;
+            ItemVFXFit leftFit = fit;
             Mesh blade = null;
             Renderer meshRenderer = null;
-            if (fit_ == ItemVFXFit.Blade)
+            if (leftFit == ItemVFXFit.Blade)
             {
                 blade = ItemVFXSources.BladeOf(leftHand, "item:" + m_item.ItemID +
                     (special ? "|special" : "|regular") + "|left", true);
                 if (!blade)
                 {
-                    fit_ = ItemVFXFit.Mesh;
+                    leftFit = ItemVFXFit.Mesh;
                 }
             }
-            if (fit_ == ItemVFXFit.Mesh)
+            if (leftFit == ItemVFXFit.Mesh)
             {
-                meshRenderer = leftHand_model;
+                meshRenderer = leftModel;
                 if (!meshRenderer)
                 {
-                    fit_ = hasBounds ? ItemVFXFit.Bounds : ItemVFXFit.Original;
+                    leftFit = hasBounds ? ItemVFXFit.Bounds : ItemVFXFit.Original;
                 }
             }
-            if (fit_ == ItemVFXFit.Bounds && !hasBounds)
+            if (leftFit == ItemVFXFit.Bounds && !hasBounds)
             {
-                fit_ = ItemVFXFit.Original;
+                leftFit = ItemVFXFit.Original;
             }
             // The left hand is skipped rather than given copies at an unfitted place.
-            if (fit_ == ItemVFXFit.Original)
+            if (leftFit == ItemVFXFit.Original)
             {
                 return " (left fist: no model found, skipped)";
             }
@@ -401,11 +400,11 @@ namespace CustomEffects
             {
                 // Ratio 1, no profile and no blade base: the left hand is fitted only by blade,
                 // mesh or box.
-                m_copies.Add(Attach(leftHand, source, root, set, fit_, 1f,
-                    meshRenderer, leftHand_model, leftHand_box, null, blade, 0f,
+                m_copies.Add(Attach(leftHand, source, root, set, leftFit, 1f,
+                    meshRenderer, leftModel, leftBox, null, blade, 0f,
                     false, 0f, 0f));
             }
-            return " + left fist (Fit=" + fit_ + ")";
+            return " + left fist (Fit=" + leftFit + ")";
         }
 
         private GameObject Attach(Transform host, ItemVFXSources.Source source, Transform root, ItemVFXSet set,
@@ -436,52 +435,52 @@ namespace CustomEffects
             {
                 ItemVFXSources.Profile sourceProfile = ItemVFXSources.ProfileOf(source);
                 // The middle of the emitters that currently emit is the stretch's centre.
-                Quaternion sourceToWorld_ = Quaternion.Inverse(host.rotation);
-                Vector3[] sourcePos_ = new Vector3[psystems.Length];
+                Quaternion worldToHost = Quaternion.Inverse(host.rotation);
+                Vector3[] sourcePositions = new Vector3[psystems.Length];
                 for (int i = 0; i < psystems.Length; i++)
                 {
-                    sourcePos_[i] = host.InverseTransformPoint(psystems[i].transform.position);
+                    sourcePositions[i] = host.InverseTransformPoint(psystems[i].transform.position);
                 }
-                Vector3 carrierMid = Vector3.zero;
-                int sourceCount = 0;
+                Vector3 emittingMid = Vector3.zero;
+                int emittingCount = 0;
                 for (int i = 0; i < psystems.Length; i++)
                 {
                     if (psystems[i].emission.enabled)
                     {
-                        carrierMid += sourcePos_[i];
-                        sourceCount++;
+                        emittingMid += sourcePositions[i];
+                        emittingCount++;
                     }
                 }
-                if (sourceCount > 0)
+                if (emittingCount > 0)
                 {
-                    carrierMid /= sourceCount;
+                    emittingMid /= emittingCount;
                 }
                 // Tip placement needs at least one emitting system for the middle and a host tip
                 // that lies along negative x.
-                bool atTip = sourceCount > 0 && tip < -0.01f && ItemVFXSources.AtTip(set);
+                bool atTip = emittingCount > 0 && tip < -0.01f && ItemVFXSources.AtTip(set);
                 extents = new Vector3[psystems.Length];
                 for (int i = 0; i < psystems.Length; i++)
                 {
-                    ParticleSystem.ShapeModule p_ = psystems[i].shape;
-                    Quaternion sourceRotation = sourceToWorld_ * psystems[i].transform.rotation *
-                        Quaternion.Euler(p_.rotation);
-                    float extent_ = ItemVFXSources.HalfLengthAlongX(p_, sourceRotation);
-                    Vector3 sourcePos = sourcePos_[i];
+                    ParticleSystem.ShapeModule shape = psystems[i].shape;
+                    Quaternion sourceRotation = worldToHost * psystems[i].transform.rotation *
+                        Quaternion.Euler(shape.rotation);
+                    float extent = ItemVFXSources.HalfLengthAlongX(shape, sourceRotation);
+                    Vector3 sourcePos = sourcePositions[i];
                     // At the tip, emitters keep their spread around the emitting middle, scaled by
                     // ratio, and start 0.05 past the host's tip; otherwise each x is scaled about
                     // the origin. Example: tip -1.2, ratio 1.5, an emitter 0.1 behind the middle
                     // lands at -1.2 + 0.05 - 0.15 = -1.3.
-                    float r_ = atTip ? tip + 0.05f + (sourcePos.x - carrierMid.x) * ratio :
+                    float centreX = atTip ? tip + ItemVFXSources.TipInset + (sourcePos.x - emittingMid.x) * ratio :
                         sourcePos.x * ratio;
-                    float s_ = ratio;
+                    float scaleX = ratio;
                     float sourceReach = sourceBase - source.TipX;
                     if (fromBase && !atTip && sourceReach > 0.05f && psystems[i].emission.enabled &&
                         psystems[i].shape.enabled)
                     {
                         // An emitter that spans a large part of the source blade from its base
                         // is pinned between the host's blade base and its own scaled back end.
-                        float front = sourcePos.x + extent_;
-                        float back = sourcePos.x - extent_;
+                        float front = sourcePos.x + extent;
+                        float back = sourcePos.x - extent;
                         float backInItem = back * ratio;
                         // Pinned only when the emitter's front is within a third of the source
                         // reach from the source base, it spans at least a third of that reach, and
@@ -492,8 +491,8 @@ namespace CustomEffects
                             // Centre between the host base and the scaled back end; the new half
                             // length divided by the old gives the x scale. Example: itemBase -0.2,
                             // backInItem -1.0, extent 0.5 gives r -0.6 and scale 0.8.
-                            r_ = (itemBase + backInItem) * 0.5f;
-                            s_ = (itemBase - backInItem) * 0.5f / extent_;
+                            centreX = (itemBase + backInItem) * 0.5f;
+                            scaleX = (itemBase - backInItem) * 0.5f / extent;
                             m_anchored++;
                         }
                     }
@@ -503,10 +502,10 @@ namespace CustomEffects
                     Vector2 itemDepth, sourceDepth;
                     // Width and depth are matched only when both profiles cover the emitter's
                     // span; otherwise y and z stay at 1 and the emitter keeps its cross position.
-                    if (sourceCount > 0 && sourceProfile != null && profile != null &&
-                        sourceProfile.Across(sourcePos.x - extent_, sourcePos.x + extent_,
+                    if (emittingCount > 0 && sourceProfile != null && profile != null &&
+                        sourceProfile.Across(sourcePos.x - extent, sourcePos.x + extent,
                             out sourceWidth, out sourceDepth) &&
-                        profile.Across(r_ - extent_ * s_, r_ + extent_ * s_,
+                        profile.Across(centreX - extent * scaleX, centreX + extent * scaleX,
                             out itemWidth, out itemDepth))
                     {
                         y = ItemVFXSources.WidthRatio(sourceWidth, itemWidth);
@@ -514,13 +513,13 @@ namespace CustomEffects
                         // Recentres on the host's cross section, keeping each emitter's offset
                         // from the emitting middle scaled by the width ratio.
                         sourcePos.y = (itemWidth.x + itemWidth.y) * 0.5f +
-                            (sourcePos.y - carrierMid.y) * y;
+                            (sourcePos.y - emittingMid.y) * y;
                         sourcePos.z = (itemDepth.x + itemDepth.y) * 0.5f +
-                            (sourcePos.z - carrierMid.z) * z;
+                            (sourcePos.z - emittingMid.z) * z;
                     }
-                    sourcePos.x = r_;
+                    sourcePos.x = centreX;
                     psystems[i].transform.position = host.TransformPoint(sourcePos);
-                    extents[i] = ItemVFXSources.AxisFactors(sourceRotation, s_, y, z);
+                    extents[i] = ItemVFXSources.AxisFactors(sourceRotation, scaleX, y, z);
                 }
             }
 
