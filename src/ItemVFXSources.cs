@@ -82,8 +82,8 @@ namespace CustomEffects
         private static Mesh BuildBlade(Transform visual, bool includeLeftHand, out float baseX)
         {
             baseX = 0f;
-            var tris = new List<Vector3>();
-            var tri = new List<int>();
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
             Matrix4x4 toLocal = visual.worldToLocalMatrix;
             foreach (Renderer r in ModelRenderers(visual, includeLeftHand))
             {
@@ -96,19 +96,19 @@ namespace CustomEffects
                 Matrix4x4 m = toLocal * r.transform.localToWorldMatrix;
                 // Each mesh's indices are shifted by the vertices already added, so the combined
                 // triangle list stays valid.
-                int off = tris.Count;
-                foreach (Vector3 v in src.vertices) tris.Add(m.MultiplyPoint3x4(v));
-                foreach (int i in src.triangles) tri.Add(off + i);
+                int off = vertices.Count;
+                foreach (Vector3 v in src.vertices) vertices.Add(m.MultiplyPoint3x4(v));
+                foreach (int i in src.triangles) triangles.Add(off + i);
             }
-            if (tri.Count == 0) return null;
+            if (triangles.Count == 0) return null;
             // Slices along model-local x, each with the y and z range of the points in it.
             var slices = new Dictionary<int, Vector4>();
             // FloorToInt keeps negative x in its own bins: x = -0.05 lands in bin -1, not bin 0.
-            foreach (Vector3 v in tris) AddToSlice(slices, Mathf.FloorToInt(v.x / SliceBin), v);
-            for (int t = 0; t < tri.Count; t += 3)
+            foreach (Vector3 v in vertices) AddToSlice(slices, Mathf.FloorToInt(v.x / SliceBin), v);
+            for (int t = 0; t < triangles.Count; t += 3)
                 for (int e = 0; e < 3; e++)
                 {
-                    Vector3 a = tris[tri[t + e]], b = tris[tri[t + (e + 1) % 3]];
+                    Vector3 a = vertices[triangles[t + e]], b = vertices[triangles[t + (e + 1) % 3]];
                     int s0 = Mathf.FloorToInt(Mathf.Min(a.x, b.x) / SliceBin);
                     int s1 = Mathf.FloorToInt(Mathf.Max(a.x, b.x) / SliceBin);
                     // Each edge also adds its crossing point at every bin centre it spans.
@@ -136,12 +136,12 @@ namespace CustomEffects
                 if (hx >= -TipInset && hx <= 0.15f) widths.Add(w);
             }
             // The reference width: the median width around x=0, or the narrowest slice.
-            float floor = narrowest;
+            float referenceWidth = narrowest;
             if (widths.Count > 0)
             {
                 widths.Sort();
                 // For an even count this takes the upper of the two middle widths.
-                floor = widths[widths.Count / 2];
+                referenceWidth = widths[widths.Count / 2];
             }
             // Slices below the tip that are flat in one axis or at least twice the reference width.
             var beyond = new HashSet<int>();
@@ -153,12 +153,12 @@ namespace CustomEffects
                 float height = kv.Value.y - kv.Value.x, width = kv.Value.w - kv.Value.z;
                 // A slice counts as flat when one extent is at least 1.8 times the other, and the
                 // larger extent is over 1 cm so that noise does not count.
-                bool narrowing = width >= 1.8f * height && width > 0.01f
-                              || height >= 1.8f * width && height > 0.01f;
+                bool flat = width >= 1.8f * height && width > 0.01f
+                         || height >= 1.8f * width && height > 0.01f;
                 // If no bin near x=0 holds geometry, the reference is the narrowest slice, so this
                 // compares against that instead.
-                bool broadening = Mathf.Max(height, width) >= 2f * floor;
-                if (narrowing || broadening) beyond.Add(kv.Key);
+                bool broadening = Mathf.Max(height, width) >= 2f * referenceWidth;
+                if (flat || broadening) beyond.Add(kv.Key);
             }
             if (beyond.Count == 0) return null;
             int guard = int.MinValue;
@@ -184,46 +184,46 @@ namespace CustomEffects
                 beyond.RemoveWhere(i => i >= guard);
                 if (beyond.Count == 0) return null;
             }
-            int handle = int.MinValue;
-            foreach (int i in beyond) handle = Mathf.Max(handle, i);
-            // The highest kept bin gives the base, at its upper edge: handle = -2 gives baseX =
+            int baseBin = int.MinValue;
+            foreach (int i in beyond) baseBin = Mathf.Max(baseBin, i);
+            // The highest kept bin gives the base, at its upper edge: baseBin = -2 gives baseX =
             // -0.1.
-            baseX = (handle + 1) * SliceBin;
-            var vs = new List<Vector3>();
-            var tr = new List<int>();
+            baseX = (baseBin + 1) * SliceBin;
+            var keptVertices = new List<Vector3>();
+            var keptTriangles = new List<int>();
             var remap = new Dictionary<int, int>();
-            for (int t = 0; t < tri.Count; t += 3)
+            for (int t = 0; t < triangles.Count; t += 3)
             {
                 // A triangle belongs to the slice of its centroid.
-                float cx = (tris[tri[t]].x + tris[tri[t + 1]].x + tris[tri[t + 2]].x) / 3f;
+                float cx = (vertices[triangles[t]].x + vertices[triangles[t + 1]].x + vertices[triangles[t + 2]].x) / 3f;
                 // Uses the same FloorToInt binning as the slices, so a triangle counts only if its
                 // centroid bin was kept.
                 if (!beyond.Contains(Mathf.FloorToInt(cx / SliceBin))) continue;
                 for (int e = 0; e < 3; e++)
                 {
-                    int src = tri[t + e];
+                    int src = triangles[t + e];
                     int got;
                     // Vertices shared by kept triangles are copied once, and the new indices are
                     // compact.
                     if (!remap.TryGetValue(src, out got))
                     {
-                        got = vs.Count;
-                        vs.Add(tris[src]);
+                        got = keptVertices.Count;
+                        keptVertices.Add(vertices[src]);
                         remap.Add(src, got);
                     }
-                    tr.Add(got);
+                    keptTriangles.Add(got);
                 }
             }
-            if (tr.Count == 0) return null;
+            if (keptTriangles.Count == 0) return null;
             var mesh = new Mesh();
             mesh.name = "ItemVFX_Blade";
             // Keeps the built mesh through unused-asset unloads; the cache holds it for good.
             mesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
             // The default 16-bit index format tops out at 65535 vertices; 65000 leaves a margin
             // below that.
-            if (vs.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            mesh.SetVertices(vs);
-            mesh.SetTriangles(tr, 0);
+            if (keptVertices.Count > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            mesh.SetVertices(keptVertices);
+            mesh.SetTriangles(keptTriangles, 0);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;
@@ -243,11 +243,9 @@ namespace CustomEffects
         /// </summary>
         private static void AddToSlice(Dictionary<int, Vector4> slices, int s, Vector3 p)
         {
-            Vector4 r;
-            r = slices.TryGetValue(s, out Vector4 cur)
+            slices[s] = slices.TryGetValue(s, out Vector4 cur)
                 ? new Vector4(Mathf.Min(cur.x, p.y), Mathf.Max(cur.y, p.y), Mathf.Min(cur.z, p.z), Mathf.Max(cur.w, p.z))
                 : new Vector4(p.y, p.y, p.z, p.z);
-            slices[s] = r;
         }
 
         /// <summary>
@@ -291,19 +289,18 @@ namespace CustomEffects
         /// Per-axis scale factors of a rotated shape, blending the x, y and z factors by how much
         /// each shape axis points along them.
         /// </summary>
-        internal static Vector3 AxisFactors(Quaternion shapeRot, float ratio, float ky, float kz)
+        internal static Vector3 AxisFactors(Quaternion shapeRot, float kx, float ky, float kz)
         {
             // Each shape axis is a unit vector, so the squared parts sum to 1 and each factor is a
-            // weighted mean. For example, an axis at 45° between x and y gets 0.5·ratio + 0.5·ky.
+            // weighted mean. For example, an axis at 45° between x and y gets 0.5·kx + 0.5·ky.
             return new Vector3(
-                Blend(shapeRot * Vector3.right, ratio, ky, kz),
-                Blend(shapeRot * Vector3.up, ratio, ky, kz),
-                Blend(shapeRot * Vector3.forward, ratio, ky, kz));
+                Blend(shapeRot * Vector3.right, kx, ky, kz),
+                Blend(shapeRot * Vector3.up, kx, ky, kz),
+                Blend(shapeRot * Vector3.forward, kx, ky, kz));
         }
 
         private static float Blend(Vector3 d, float kx, float ky, float kz)
         {
-            // The ratio argument is passed in as kx, so it scales the x share.
             return d.x * d.x * kx + d.y * d.y * ky + d.z * d.z * kz;
         }
 
@@ -374,16 +371,14 @@ namespace CustomEffects
                     Mesh m = mf.sharedMesh;
                     // Weapon trails and the left-hand part are not part of the held model.
                     if (!m || !m.isReadable || mf.GetComponent<WeaponTrail>() || mf.name.Contains("LeftHand")) continue;
-                    Matrix4x4 m2w = toLocal * mf.transform.localToWorldMatrix;
+                    Matrix4x4 meshToLocal = toLocal * mf.transform.localToWorldMatrix;
                     foreach (Vector3 v in m.vertices)
                     {
-                        Vector3 p = m2w.MultiplyPoint3x4(v);
+                        Vector3 p = meshToLocal.MultiplyPoint3x4(v);
                         int b = Mathf.FloorToInt(p.x / Bin);
-                        Vector4 r;
-                        r = profile.m_bins.TryGetValue(b, out Vector4 cur)
+                        profile.m_bins[b] = profile.m_bins.TryGetValue(b, out Vector4 cur)
                             ? new Vector4(Mathf.Min(cur.x, p.y), Mathf.Max(cur.y, p.y), Mathf.Min(cur.z, p.z), Mathf.Max(cur.w, p.z))
                             : new Vector4(p.y, p.y, p.z, p.z);
-                        profile.m_bins[b] = r;
                     }
                 }
                 // An empty profile becomes null, so callers can test for a model that has no
@@ -693,7 +688,7 @@ namespace CustomEffects
                 if (!(r is MeshRenderer || r is SkinnedMeshRenderer)) continue;
                 if (r.GetComponent<WeaponTrail>()) continue;
                 // Left-hand parts are passed only when includeLeftHand is set.
-                if (!(includeLeftHand || !r.name.Contains("LeftHand"))) continue;
+                if (!includeLeftHand && r.name.Contains("LeftHand")) continue;
                 // Renderers with no mesh are dropped, so callers can rely on MeshOf being
                 // non-null.
                 if (MeshOf(r)) yield return r;
